@@ -1,0 +1,10 @@
+namespace Jalmenex.Updater
+{
+    public sealed class Constants
+    {
+        public const string ConfigFileName = "config.cfg";
+
+        private Constants()
+        { }
+    }
+}

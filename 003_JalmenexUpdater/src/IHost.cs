@@ -1,0 +1,7 @@
+namespace Jalmenex.Updater
+{
+    public interface IHost
+    {
+        void SetText(string text);
+    }
+}

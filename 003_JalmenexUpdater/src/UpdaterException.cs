@@ -1,0 +1,12 @@
+using System;
+
+namespace Jalmenex.Updater
+{
+    public class UpdaterException : ApplicationException
+    {
+        public UpdaterException() { }
+        public UpdaterException(string message) : base(message) { }
+        public UpdaterException(string message, Exception innerException) : base(message, innerException) { }
+
+    }
+}
