@@ -112,11 +112,11 @@ namespace Jalmenex.Updater
             foreach (Parameter p in _parameters)
             {
                 bool existComparison = !String.IsNullOrEmpty(p.FileComparison);
-                string filePaths = Path.GetFullPath(String.IsNullOrEmpty(p.SourceFileName) ? p.Name : p.SourceFileName);
+                string filePaths = Path.GetFullPath(Path.Combine(sourcePath, String.IsNullOrEmpty(p.SourceFileName) ? p.Name : p.SourceFileName));
                 FileVersionInfo fv;
                 try
                 {
-                    fv = FileVersionInfo.GetVersionInfo(existComparison ? Path.GetFullPath(p.FileComparison) : filePaths);
+                    fv = FileVersionInfo.GetVersionInfo(existComparison ? Path.GetFullPath(Path.Combine(sourcePath, p.FileComparison)) : filePaths);
                 }
                 catch (System.IO.IOException)
                 {
