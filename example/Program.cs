@@ -54,7 +54,8 @@ namespace Example
         private void Configure()
         {
             var free = Device.PortSettings.GetNotBusyPorts();
-            Console.WriteLine("Existing ports: " + string.Join(", ", Device.PortSettings.ScanPort()));
+            var taken = Device.PortSettings.ScanPort();
+            Console.WriteLine("Existing ports: " + string.Join(", ", taken));
             Console.WriteLine("Free ports: " + ExtensionMethods.Count(free) + ", first " + ExtensionMethods.Find(free, p => true));
             Console.WriteLine("Free of COM1-COM4: " + string.Join(", ",
                 ExtensionMethods.ToArray(ExtensionMethods.Intersect(free, new[] { "COM1", "COM2", "COM3", "COM4" }))));
@@ -72,7 +73,6 @@ namespace Example
             device.SetOffline();
             Console.WriteLine("Online then Offline, notes: " + node.Notes);
 
-            var taken = Device.PortSettings.ScanPort();
             var takenName = taken.Length > 0 ? taken[0] : "COM1";
             using (var form = new Form())
             using (var grid = new PropertyGrid { Dock = DockStyle.Fill, SelectedObject = new Device.PortSettings() })
