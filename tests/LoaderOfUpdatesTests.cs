@@ -86,6 +86,27 @@ namespace Tests
         }
 
         [Fact]
+        public void RunCountsEachLoadedFileOnceAndCompletesOnce()
+        {
+            var config = new System.Text.StringBuilder();
+            for (int i = 1; i <= 20; i++)
+                config.AppendLine("File: f" + i + ".txt " + Put(server, "f" + i + ".txt", "new " + i));
+            var loader = Serve(config.ToString());
+            loader.LoadConfigFile(Constants.ConfigFileName);
+            int completions = 0;
+            loader.AllTasksCompleted += (s, e) => Interlocked.Increment(ref completions);
+
+            loader.Run(app, this);
+
+            for (int i = 0; i < 100 && (completions == 0 || texts.Count < 20); i++)
+                Thread.Sleep(100);
+            Thread.Sleep(200);
+            Assert.Equal(1, completions);
+            lock (texts)
+                Assert.Equal(20, texts.Distinct().Count());
+        }
+
+        [Fact]
         public void LoadConfigFileAsyncCallsBackWhenLoaded()
         {
             var loader = Serve("File: a.txt 0");
@@ -95,6 +116,11 @@ namespace Tests
             Assert.True(loaded.WaitOne(10000));
             Assert.Null(error);
             Assert.True(loader.ExistUpdates(app));
+
+            loaded.Reset();
+            loader.LoadConfigFileAsync("missing.cfg", ex => { error = ex; loaded.Set(); });
+            Assert.True(loaded.WaitOne(10000));
+            Assert.IsType<System.Net.WebException>(error);
         }
 
         [Fact]
@@ -110,10 +136,10 @@ namespace Tests
         [Fact]
         public void UpdateConfigHashesTheFilesOfTheGivenFolder()
         {
-            var loader = Serve("File: a.txt 0; SourceFileName: b.txt\nFile: c.txt 0 Delete\n");
+            var loader = Serve("File: a.txt 0; SourceFileName: release:b.txt\nFile: c.txt 0 Delete\n");
             loader.LoadConfigFile(Constants.ConfigFileName);
-            var hash = Put(app, "b.txt", "release");
-            Assert.Equal("File: a.txt " + hash + "; SourceFileName: b.txt" + Environment.NewLine
+            var hash = Put(app, "release:b.txt", "release");
+            Assert.Equal("File: a.txt " + hash + "; SourceFileName: release:b.txt" + Environment.NewLine
                 + "File: c.txt 0 Delete" + Environment.NewLine, loader.UpdateConfig(app));
         }
 

@@ -39,9 +39,9 @@ namespace Jalmenex.Updater
         {
             try
             {
-                StreamReader sr = new System.IO.StreamReader(LoadFile(baseAddress, fileConfig));
-                string sva = sr.ReadToEnd();
-                sr.Dispose();
+                string sva;
+                using (StreamReader sr = new System.IO.StreamReader(LoadFile(baseAddress, fileConfig)))
+                    sva = sr.ReadToEnd();
                 string[] lines = sva.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
                 List<Parameter> parameters = new List<Parameter>();
@@ -94,7 +94,7 @@ namespace Jalmenex.Updater
                     {
                         context.Post(e => callbackException(new UpdaterException(Jalmenex.Updater.Properties.Resources.String2, ex)), null);
                     }
-                });
+                }, ex => context.Post(e => callbackException(ex), null));
             }
             catch (System.ArgumentException ex)
             {
@@ -152,7 +152,7 @@ namespace Jalmenex.Updater
             }
         }
 
-        public static void LoadFileAsync(string baseAddress, string address, Action<Stream> callbackResult)
+        public static void LoadFileAsync(string baseAddress, string address, Action<Stream> callbackResult, Action<Exception> callbackException)
         {
             using (WebClient client = new WebClient())
             {
@@ -167,7 +167,10 @@ namespace Jalmenex.Updater
                     if (e.Cancelled)
                         return;
                     if (e.Error != null)
-                        throw new WebException(Jalmenex.Updater.Properties.Resources.String1, e.Error);
+                    {
+                        callbackException(new WebException(Jalmenex.Updater.Properties.Resources.String1, e.Error));
+                        return;
+                    }
                     if (e.Result != null)
                     {
                         callbackResult(e.Result);
@@ -193,7 +196,7 @@ namespace Jalmenex.Updater
             try
             {
                 if (String.IsNullOrEmpty(p.FileComparison))
-                    return !String.Equals(p.Hash, Hash.ComputeMD5Checksum(filePath), StringComparison.Ordinal);
+                    return !String.Equals(p.Hash, Hash.ComputeMD5Checksum(filePath), StringComparison.OrdinalIgnoreCase);
                 FileVersionInfo fv = FileVersionInfo.GetVersionInfo(filePath);
                 return fv.ProductPrivatePart < p.Version;
             }
@@ -246,9 +249,9 @@ namespace Jalmenex.Updater
                         File.Delete(file);
                     if((p.Flags & Flags.Delete)==0)
                         File.Move(p.FileLoaded, file);
-                    count++;
+                    int loaded = Interlocked.Increment(ref count);
                     Trace.WriteLine("Файл " + p.Name + " загружен.");
-                    context.Post(e => host.SetText(string.Format(Jalmenex.Updater.Properties.Resources.String5, count, listUpdated.Count)), null);
+                    context.Post(e => host.SetText(string.Format(Jalmenex.Updater.Properties.Resources.String5, loaded, listUpdated.Count)), null);
                 }
                 catch (System.Net.WebException)
                 {
@@ -273,9 +276,14 @@ namespace Jalmenex.Updater
                 finally
                 {
                     result.AsyncWaitHandle.Close();
-                    p.IsUpdated = true;
-                    if (!listUpdated.Exists(item => !item.IsUpdated))
-                        FireAllTasksCompleted(listUpdated);
+                    bool completed;
+                    lock (listUpdated)
+                    {
+                        p.IsUpdated = true;
+                        completed = !listUpdated.Exists(item => !item.IsUpdated);
+                    }
+                    if (completed)
+                        context.Post(e => FireAllTasksCompleted(listUpdated), null);
                 }
 
 

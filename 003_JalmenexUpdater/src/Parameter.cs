@@ -109,7 +109,7 @@ namespace Jalmenex.Updater
                 string[] splitsLine = line.Split(';');
                 foreach (string item in splitsLine)
                 {
-                    string[] splitsItem = item.Trim().Split(':');
+                    string[] splitsItem = item.Trim().Split(new[] { ':' }, 2);
                     switch(splitsItem[0].ToLower())
                     {
                         case "file":
