@@ -17,10 +17,10 @@ namespace ConfiguratorVirtualPort
             // empty list.
             if (context.Instance is Device.PortSettings)
                 return new System.ComponentModel.TypeConverter.StandardValuesCollection(
-                    (ICollection)Device.PortSettings.GetNotBusyPorts());
+                    Device.PortSettings.GetNotBusyPorts());
             else
                 return new System.ComponentModel.TypeConverter.StandardValuesCollection(
-                    (ICollection)null);
+                    null);
         }
         /// <summary>
         /// Non-exclusive, so a port name outside the list can still be typed.

@@ -70,7 +70,7 @@ namespace ConfiguratorVirtualPort
             var n = device.NodeFromTree;
 
             if (n != null)
-                n.Image = (Image)ConfiguratorVirtualPort.Properties.Resources.OnLineBusy;
+                n.Image = ConfiguratorVirtualPort.Properties.Resources.OnLineBusy;
         }
     }
 

@@ -310,9 +310,8 @@ namespace Jalmenex.Updater
                 if (IsInsideFolder(tmpFolder, p.FileLoaded) && !Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
                 //задаем задачу
-                MethodInvoker<Parameter> action = invokeDelegate;
                 //Задаем завершение задачи
-                action.BeginInvoke(p, callback, p);
+                invokeDelegate.BeginInvoke(p, callback, p);
             }
         }
         private static bool IsInsideFolder(string baseFolder, string path)
