@@ -39,8 +39,8 @@ namespace ConfiguratorVirtualPort
         public void SetDefaultValue()
         {
             var existing = new List<string>(Device.PortSettings.ScanPort());
-            const int dend = 256;
-            for(var i = 1; i < dend; i++)
+            const int portNumberEnd = 256;
+            for(var i = 1; i < portNumberEnd; i++)
             {
                 var tempPortName = "COM" + i.ToString(NumberFormatInfo.InvariantInfo);
                 if (existing.IndexOf(tempPortName) < 0)

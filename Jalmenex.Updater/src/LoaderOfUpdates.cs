@@ -39,10 +39,10 @@ namespace Jalmenex.Updater
         {
             try
             {
-                string sva;
+                string fileConfigContent;
                 using (StreamReader sr = new System.IO.StreamReader(LoadFile(baseAddress, fileConfig)))
-                    sva = sr.ReadToEnd();
-                string[] lines = sva.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    fileConfigContent = sr.ReadToEnd();
+                string[] lines = fileConfigContent.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
                 List<Parameter> parameters = new List<Parameter>();
                 AnalyserConfigLines.Analysis(lines, parameters);
@@ -112,18 +112,18 @@ namespace Jalmenex.Updater
             foreach (Parameter p in _parameters)
             {
                 bool existComparison = !String.IsNullOrEmpty(p.FileComparison);
-                string filePaths = Path.GetFullPath(Path.Combine(sourcePath, String.IsNullOrEmpty(p.SourceFileName) ? p.Name : p.SourceFileName));
+                string filePath = Path.GetFullPath(Path.Combine(sourcePath, String.IsNullOrEmpty(p.SourceFileName) ? p.Name : p.SourceFileName));
                 FileVersionInfo fv;
                 try
                 {
-                    fv = FileVersionInfo.GetVersionInfo(existComparison ? Path.GetFullPath(Path.Combine(sourcePath, p.FileComparison)) : filePaths);
+                    fv = FileVersionInfo.GetVersionInfo(existComparison ? Path.GetFullPath(Path.Combine(sourcePath, p.FileComparison)) : filePath);
                 }
                 catch (System.IO.IOException)
                 {
 
                     fv = null;
                 }
-                stringBuilder.Append("File: " + p.Name + " " + (File.Exists(filePaths) ? Hash.ComputeMD5Checksum(filePaths) : "0"));
+                stringBuilder.Append("File: " + p.Name + " " + (File.Exists(filePath) ? Hash.ComputeMD5Checksum(filePath) : "0"));
                 if (p.Flags != Flags.None)
                     stringBuilder.Append(" " + p.Flags.ToString().Replace(" ", string.Empty));
                 if (!String.IsNullOrEmpty(p.CommandArguments))
@@ -346,11 +346,11 @@ namespace Jalmenex.Updater
 
         public IEnumerable<Parameter> GetExecutableParameters()
         {
-            foreach (Parameter attrParameter in _parameters)
+            foreach (Parameter p in _parameters)
             {
 
-                if ((attrParameter.Flags & Flags.PostExecutable) != 0)
-                    yield return attrParameter;
+                if ((p.Flags & Flags.PostExecutable) != 0)
+                    yield return p;
 
             }
         }

@@ -27,7 +27,7 @@ namespace Jalmenex.Updater
 
         public string SourceFileName { get; set; }
         public string CommandArguments { get; set;}
-        private string fullName;
+        private string fileLoaded;
 
         public bool IsUpdated { get; set; }
 
@@ -44,8 +44,8 @@ namespace Jalmenex.Updater
 
         public string FileLoaded
         {
-            get { return fullName; }
-            set { fullName = value; }
+            get { return fileLoaded; }
+            set { fileLoaded = value; }
         }
 
         public string Error
