@@ -11,7 +11,7 @@ using Nevron.UI.WinForm.Controls;
 namespace Example
 {
     /// <summary>
-    /// Does the callers' part for each library and prints what the jobs return.
+    /// Does the callers' part for each library and prints what its calls return.
     /// Arguments: the update server's base address, the application folder and the temp folder.
     /// </summary>
     internal sealed class Program : IHost, IAnimation
